@@ -628,7 +628,7 @@ public class FakeServer : HttpMessageHandler
         // A fresh look at the day, and the time is cut down to a gap, so a range over the time on the timer,
         // over lunch or over a break is counted only for the part that is genuinely missing.
         var day = System.Text.Json.JsonSerializer.SerializeToNode(Gaps(now, (string?)body["date"] ?? ""))!.AsObject();
-        if (day["off"] is { } off) return Error(400, (string)off!);
+        if (day["reason"] is { } off) return Error(400, (string)off!);
         var gaps = day["gaps"]!.AsArray().Select(x => ((string)x!["start"]!, (string)x["end"]!)).ToList();
 
         var from = Min((string)body["start"]!);

@@ -4,9 +4,9 @@ namespace AllaVio.Core;
 
 // How a leave request breaks into paid and unpaid days
 public record LeaveDays(double Days, double PaidDays, double UnpaidDays,
-    string UnpaidFrom = null, string Notice = null, string Clash = null,
-    int NoticeHours = 24, double LeftThisMonth = 0, string[] Types = null,
-    string Late = null)
+    string UnpaidFrom = null, [property: JsonPropertyName("already")] string Notice = null, string Clash = null,
+    [property: JsonPropertyName("limit")] int NoticeHours = 24, [property: JsonPropertyName("left")] double LeftThisMonth = 0, string[] Types = null,
+    [property: JsonPropertyName("warn")] string Late = null)
 {
     /// <summary>
     /// Text for the whole request, built the same way as any split passed to SplitText.
@@ -34,10 +34,10 @@ public record LeaveDays(double Days, double PaidDays, double UnpaidDays,
 public record Gap(string Start, string End, int Minutes);
 
 // The server's answer for the gaps endpoint.
-public record GapsReply(string Date, Gap[] Gaps, int Room, string Off = null);
+public record GapsReply(string Date, Gap[] Gaps, [property: JsonPropertyName("minutes")] int Room, [property: JsonPropertyName("reason")] string Off = null);
 
 // The server's answer for the withdraw endpoint.
-public record Withdrawn(string Id, [property: JsonPropertyName("withdrawn")] bool WasWithdrawn);
+public record Withdrawn(string Id, [property: JsonPropertyName("ok")] bool WasWithdrawn);
 
 // One boss record about you (a warning, a reward).
 public record OfflineEvent(string Type, string At, string Note = null, string Kind = null);

@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace AllaVio.Core;
 
 /// <summary>
@@ -6,19 +8,19 @@ namespace AllaVio.Core;
 /// </summary>
 public record DaysReply(
     string Month,
-    string From,
-    string To,
+    [property: JsonPropertyName("firstDate")] string From,
+    [property: JsonPropertyName("lastDate")] string To,
     DayRow[] Days,
-    double LeaveAllowance,
-    double LeaveUsed,
-    double LeaveLeft,
+    [property: JsonPropertyName("allowance")] double LeaveAllowance,
+    [property: JsonPropertyName("spent")] double LeaveUsed,
+    [property: JsonPropertyName("left")] double LeaveLeft,
     double LeaveOver,
     double PendingLeave,
-    int NeededMinutesPerDay,
-    LateRule? LateRule = null,
+    [property: JsonPropertyName("shift")] int NeededMinutesPerDay,
+    [property: JsonPropertyName("scrum")] LateRule? LateRule = null,
     int? LateCounted = null,
     int? LateFree = null,
-    LeavePart[]? LeaveParts = null);
+    [property: JsonPropertyName("booked")] LeavePart[]? LeaveParts = null);
 public record TimeRequestRow(string Id, string Date, string Start, string End, string Reason, string Status, string? AdminNote = null);
 /// <summary>
 /// Days, Hours, PaidDays and UnpaidDays are all optional, so a request may carry any mix of them.

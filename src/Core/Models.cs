@@ -1,13 +1,14 @@
 using System;
+using System.Text.Json.Serialization;
 
 namespace AllaVio.Core
 {
     /// <summary>What the timer is doing now, as the server reports it.</summary>
     public record TimerState(
         string Mode,
-        bool Running,
+        [property: JsonPropertyName("open")] bool Running,
         SessionRef Session,
-        int TodaySeconds,
+        [property: JsonPropertyName("totalSeconds")] int TodaySeconds,
         string ServerTime,
         bool? Resumed = null,
         string BreakKind = null,
@@ -20,11 +21,11 @@ namespace AllaVio.Core
 
     /// <summary>Office and lunch hours.</summary>
     public record Timings(
-        string OfficeStart,
-        string OfficeEnd,
+        [property: JsonPropertyName("start")] string OfficeStart,
+        [property: JsonPropertyName("end")] string OfficeEnd,
         string LunchStart,
         string LunchEnd,
-        bool LunchAuto,
+        [property: JsonPropertyName("enabled")] bool LunchAuto,
         string Change = null);
 
     /// <summary>A kind of break and how long it may last.</summary>
@@ -32,8 +33,8 @@ namespace AllaVio.Core
         string Kind,
         int Minutes,
         string Name = null,
-        string Pay = null,
-        bool? Write = null)
+        [property: JsonPropertyName("counting")] string Pay = null,
+        [property: JsonPropertyName("writeReason")] bool? Write = null)
     {
         /// <summary>True for a break that is taken for a stated reason.</summary>
         public bool IsReason => Kind.StartsWith("r:");
@@ -65,8 +66,8 @@ namespace AllaVio.Core
     }
 
     /// <summary>A published version of the app.</summary>
-    public record AppRelease(string Version, string Url, string MinVersion = null);
+    public record AppRelease(string Version, string Url, [property: JsonPropertyName("min")] string MinVersion = null);
 
     /// <summary>A span of time in which screenshots are taken.</summary>
-    public record ShotWindow(string From, string To);
+    public record ShotWindow([property: JsonPropertyName("startedAt")] string From, [property: JsonPropertyName("endsAt")] string To);
 }

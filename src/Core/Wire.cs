@@ -1,19 +1,21 @@
+using System.Text.Json.Serialization;
+
 namespace AllaVio.Core;
 
 /// <summary>The current app release for each desktop platform.</summary>
 public record AppVersions(AppRelease Windows, AppRelease Mac);
 
 /// <summary>The company settings the server sends down.</summary>
-public record ServerConfig(string ServerTime, string Today, string Name,
-    Timings Timings, int NeededMinutes, BreakRule[] Breaks,
-    int IdleMinutes, int ScreenshotEveryMinutes, int HeartbeatSeconds,
-    AppVersions? AppVersions = null,
-    bool? WorkingDay = null,
+public record ServerConfig(string ServerTime, [property: JsonPropertyName("day")] string Today, [property: JsonPropertyName("employee")] string Name,
+    [property: JsonPropertyName("schedule")] Timings Timings, [property: JsonPropertyName("shiftMinutes")] int NeededMinutes, BreakRule[] Breaks,
+    int IdleMinutes, [property: JsonPropertyName("shotEvery")] int ScreenshotEveryMinutes, int HeartbeatSeconds,
+    [property: JsonPropertyName("update")] AppVersions? AppVersions = null,
+    [property: JsonPropertyName("countingToday")] bool? WorkingDay = null,
     Reminder[]? Reminders = null,
     string? TimeZone = null,
     bool? WriteReason = null,
     RealWorkRule? RealWork = null,
-    ShotWindow[]? OffShots = null)
+    [property: JsonPropertyName("remote")] ShotWindow[]? OffShots = null)
 {
     /// <summary>True when now falls inside one of the company's shot windows. No window set = never.</summary>
     public bool OffShotAllowed(DateTimeOffset now) =>
