@@ -176,7 +176,7 @@ public partial class LeavePage : UserControl, IPage
             // A failed request that is no longer the latest is dropped too, so its error can't
             // replace a newer result.
             if (mine != ask) return;
-            SumSub.Text = e.Problem == Problem.NoNet ? "No internet. Connect to work out the days." : e.Message;
+            SumSub.Text = e.Problem == ApiProblem.Offline ? "No internet. Connect to work out the days." : e.Message;
             SumSub.Foreground = Ui.Brush("Pink");
         }
     }
@@ -314,7 +314,7 @@ public partial class LeavePage : UserControl, IPage
         }
         catch (ApiException e2)
         {
-            SumSub.Text = e2.Problem == Problem.NoNet ? "No internet. Try again when you're back online." : e2.Message;
+            SumSub.Text = e2.Problem == ApiProblem.Offline ? "No internet. Try again when you're back online." : e2.Message;
             SumSub.Foreground = Ui.Brush("Pink");
         }
         finally { SendButton.IsEnabled = blocked == null; }
@@ -327,9 +327,9 @@ public partial class LeavePage : UserControl, IPage
         if (b.DataContext is not LeaveLine line || !Ui.Sure(b, "Press again to withdraw")) return;
         b.IsEnabled = false;
         try { await App.Api.CancelRequest("leave", line.Id); months.Clear(); await LoadMonth(); await LoadMine(); Summary(); }
-        catch (ApiException e)
+        catch (ApiException e2)
         {
-            App.Shell.ShowProblem(e.Problem == Problem.NoNet ? "No internet. Try again when you're back online." : e.Message);
+            App.Shell.ShowProblem(e2.Problem == ApiProblem.Offline ? "No internet. Try again when you're back online." : e2.Message);
             // The button is re-enabled only on failure. On success, the list is rebuilt.
             b.IsEnabled = true;
         }

@@ -24,13 +24,13 @@ public partial class StopDialog : UserControl
         var goal = (tracker.Config?.NeededMinutes ?? 440) * 60;
         var done = seconds >= goal;
 
-        Total.Text = Core.Pk.Clock(seconds).Text;
+        Total.Text = Core.Pk.Clock(seconds).Main;
         Ring.Stroke = Ui.Brush(done ? "Green" : "Accent");
         // Max keeps a zero goal from dividing by zero. For example, 13200 of 26400 seconds draws
         // half a ring.
         Ring.Data = Ui.Ring(56, 56, 48, (double)seconds / Math.Max(1, goal));
         Verdict.Text = done
-            ? Core.Pk.Progress(seconds, goal).Done
+            ? Core.Pk.Progress(seconds, goal).Caption
             : $"{Core.Pk.Span(goal - seconds)} short of your {Core.Pk.Span(goal)}";
         Verdict.Foreground = Ui.Brush(done ? "GreenText" : "AmberText");
 

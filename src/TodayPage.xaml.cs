@@ -125,7 +125,7 @@ public partial class TodayPage : System.Windows.Controls.UserControl, IPage
                 ? $"Office starts at {config.Timings.OfficeStart}"
                 : fresh ? "Press Start when you begin"
                 : mode == "idle" && config?.RealWorkOn == true ? config.PausedWhy
-                : Pk.Progress(total, needed).label;
+                : Pk.Progress(total, needed).Caption;
             if (total >= needed && !fresh)
                 Sub.Foreground = H("GreenText");
         }
@@ -231,7 +231,7 @@ public partial class TodayPage : System.Windows.Controls.UserControl, IPage
             : Pk.Hm(Pk.Parse(sessions[0].Start));
         statValues[1].Text = Pk.Span(breaks);
         statValues[2].Text = Pk.Span(away);
-        statValues[3].Text = $"{Pk.Progress(total, needed).percent}%";
+        statValues[3].Text = $"{Pk.Progress(total, needed).Percent}%";
     }
 
     void FillNext(DateTimeOffset now, int total, int needed)

@@ -133,7 +133,7 @@ public partial class MissingPage : UserControl, IPage
 
         GapsReply asked;
         try { asked = await App.Api.MissingGaps(date); }
-        catch (ApiException e) { asked = new GapsReply(date, Array.Empty<Gap>(), 0, e.Problem == ApiProblem.Network ? "No internet. Connect to see that day's gaps." : e.Message); }
+        catch (ApiException e) { asked = new GapsReply(date, Array.Empty<Gap>(), 0, e.Problem == ApiProblem.Offline ? "No internet. Connect to see that day's gaps." : e.Message); }
 
         // A newer LoadGaps call bumped askGaps while this one awaited, so this reply belongs to a
         // day no longer shown and must not overwrite its chips or note.
@@ -342,7 +342,7 @@ public partial class MissingPage : UserControl, IPage
             // offered chips.
             await LoadGaps();   // what was just sent leaves the list
         }
-        catch (ApiException ex) { Problem(ex.Problem == ApiProblem.Network ? "No internet. Try again when you're back online." : ex.Message); }
+        catch (ApiException ex) { Problem(ex.Problem == ApiProblem.Offline ? "No internet. Try again when you're back online." : ex.Message); }
         finally { SendButton.IsEnabled = CanSend; }
     }
 
@@ -352,7 +352,7 @@ public partial class MissingPage : UserControl, IPage
         if (sender is not Button b || b.DataContext is not RequestLine line || !Ui.Sure(b, "Press again to withdraw")) return;
         b.IsEnabled = false;
         try { await App.Api.CancelRequest("time", line.Id); await LoadMine(); await LoadGaps(); }
-        catch (ApiException ex) { App.Shell.ShowProblem(ex.Problem == ApiProblem.Network ? "No internet. Try again when you're back online." : ex.Message); b.IsEnabled = true; }
+        catch (ApiException ex) { App.Shell.ShowProblem(ex.Problem == ApiProblem.Offline ? "No internet. Try again when you're back online." : ex.Message); b.IsEnabled = true; }
     }
 
     private void Problem(string message) { SumSub.Text = message; SumSub.Foreground = Ui.Brush("Pink"); }

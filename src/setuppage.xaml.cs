@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Windows.Controls;
 using System.Windows.Media;
+using AllaVio.Core;
 
 namespace AllaVio;
 

@@ -100,7 +100,7 @@ public partial class SignInPage : UserControl, IPage
             foreach (var b in boxes) b.Clear();
             boxes[0].Focus();
             // Offline gets its own wording; other API errors show the server's message as is.
-            Show(a.Problem == ApiException.Kind.Offline ? "No internet. Connect to Wi-Fi and try again." : a.Message);
+            Show(a.Problem == ApiProblem.Offline ? "No internet. Connect to Wi-Fi and try again." : a.Message);
         }
         finally
         {

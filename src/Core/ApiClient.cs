@@ -14,8 +14,8 @@ public class ApiClient(HttpClient http, Uri address, string? deviceKey = null)
 {
     private static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
 
-    /// <summary>Null until this laptop is paired.</summary>
-    public string? DeviceKey { get; private set; } = deviceKey;
+    /// <summary>Null until this laptop is paired; set to null when it is disconnected.</summary>
+    public string? DeviceKey { get; set; } = deviceKey;
 
     /// <summary>Pairs the laptop with a 6-digit code, keeps the key and gives the person's name.</summary>
     public async Task<string> Pair(string code, string machine)
