@@ -213,6 +213,50 @@ public class TrackerTests
     }
 
     [Fact]
+    public async Task TwoSyncsAtOnceSendEachEventOnce()
+    {
+        var rig = new Rig("09:00");
+        var t = new Tracker(new ApiClient(new HttpClient(new Slow(rig.Server)), new Uri("https://api.fake/"), "fake-device-key"),
+            new Host(() => rig.Now, () => 0, () => null, () => false));
+        await t.Resuming();
+        await t.Start();
+        rig.Now = rig.At("09:30");
+        t.Sleeping();
+
+        // On a wake, the clock's beat comes while the wake's sync is still under way.
+        await Task.WhenAll(t.SendWaiting(), t.Tick());
+        Assert.Equal(["sleep"], rig.Server.Synced.Select(e => (string?)e["type"]));
+        Assert.Equal((0, "off"), (t.QueuedEvents, t.Mode));
+    }
+
+    [Fact]
+    public async Task AfterAnOfflineStartTheSettingsLoadOnceTheServerAnswers()
+    {
+        var rig = new Rig("09:00", s => s.AddSampleReminders());
+        rig.Server.Offline = true;
+        await rig.Tracker.Resuming();
+        await rig.Tracker.Start();
+        Assert.Null(rig.Tracker.Config);
+
+        rig.Server.Offline = false;
+        await rig.After(1);
+        var t = rig.Tracker;
+        Assert.NotNull(t.Config);
+        Assert.Equal("scrum", t.DueReminder(rig.Now)!.Id);
+        Assert.Equal(rig.At("09:00"), Pk.Parse(Assert.Single(t.Today!.Sessions).Start));
+    }
+
+    /// <summary>Answers after 150 ms, so that two calls overlap.</summary>
+    sealed class Slow(HttpMessageHandler inner) : DelegatingHandler(inner)
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            await Task.Delay(150, ct);
+            return await base.SendAsync(request, ct);
+        }
+    }
+
+    [Fact]
     public async Task SleepStopsTheTimerAndIsSentOnResuming()
     {
         var rig = new Rig("09:00");
