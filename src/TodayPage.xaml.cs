@@ -25,7 +25,7 @@ public partial class TodayPage : System.Windows.Controls.UserControl, IPage
         string[] labels = ["Started", "Breaks", "Away", "Of today"];
         for (int i = 0; i < 4; i++)
         {
-            var v = new TextBlock { FontSize = 20, FontWeight = FontWeights.SemiBold, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
+            var v = new TextBlock { FontSize = 20, FontWeight = FontWeights.SemiBold, Foreground = Ui.Brush("Ink", HeroBox), HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
             var l = new TextBlock { FontSize = 12, Foreground = Ui.Brush("Muted", HeroBox), HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Text = labels[i], Margin = new Thickness(0, 4, 0, 0) };
             Stats.Children.Add(new StackPanel { Margin = new Thickness(17, 0, 17, 0), Children = { v, l } });
             statValues[i] = v;

@@ -102,7 +102,7 @@ public partial class WeekPage:System.Windows.Controls.UserControl, IPage
 
         drawn=fingerprint;
 
-        Range.Text=mon.ToString("d",Inv)+" to "+mon.AddDays(5).ToString("d MMMM",Inv);
+        Range.Text=mon.ToString("%d",Inv)+" to "+mon.AddDays(5).ToString("d MMMM",Inv);
         Title.Text=offset==0
             ?"This week"
             :offset==-1
