@@ -16,12 +16,12 @@ sealed class Rig
     public readonly List<(DateTimeOffset From, DateTimeOffset To)> Aways = new();
     public readonly List<bool> Asks = new();
 
-    public Rig(string hhmm, Action<FakeServer>? setup = null, bool meter = false, string? queueFile = null)
+    public Rig(string hhmm, Action<FakeServer>? setup = null, bool meter = false, string? queueFile = null, bool slow = false)
     {
         Now = Pk.At("2026-12-14", hhmm);
         Server = new FakeServer(() => Now);
         setup?.Invoke(Server);
-        var api = new ApiClient(new HttpClient(new Recorder(Server, Sent)), new Uri("https://api.fake/"));
+        var api = new ApiClient(new HttpClient(new Recorder(slow ? new Slow(Server) : Server, Sent)), new Uri("https://api.fake/"));
         api.Pair("123456", "LAPTOP").GetAwaiter().GetResult();
         Tracker = new Tracker(api, new Host(() => Now, () => Idle, () => null, () => false, Meter: meter ? () => Meter : null), queueFile);
         Tracker.Notify += Notices.Add;
@@ -45,6 +45,16 @@ sealed class Rig
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
         {
             if (request.Content is not null) sent.Add(JsonNode.Parse(await request.Content.ReadAsStringAsync(ct))!.AsObject());
+            return await base.SendAsync(request, ct);
+        }
+    }
+
+    /// <summary>Answers after 150 ms, so that two calls overlap.</summary>
+    sealed class Slow(HttpMessageHandler inner) : DelegatingHandler(inner)
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            await Task.Delay(150, ct);
             return await base.SendAsync(request, ct);
         }
     }
@@ -215,9 +225,8 @@ public class TrackerTests
     [Fact]
     public async Task TwoSyncsAtOnceSendEachEventOnce()
     {
-        var rig = new Rig("09:00");
-        var t = new Tracker(new ApiClient(new HttpClient(new Slow(rig.Server)), new Uri("https://api.fake/"), "fake-device-key"),
-            new Host(() => rig.Now, () => 0, () => null, () => false));
+        var rig = new Rig("09:00", slow: true);
+        var t = rig.Tracker;
         await t.Resuming();
         await t.Start();
         rig.Now = rig.At("09:30");
@@ -244,16 +253,6 @@ public class TrackerTests
         Assert.NotNull(t.Config);
         Assert.Equal("scrum", t.DueReminder(rig.Now)!.Id);
         Assert.Equal(rig.At("09:00"), Pk.Parse(Assert.Single(t.Today!.Sessions).Start));
-    }
-
-    /// <summary>Answers after 150 ms, so that two calls overlap.</summary>
-    sealed class Slow(HttpMessageHandler inner) : DelegatingHandler(inner)
-    {
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            await Task.Delay(150, ct);
-            return await base.SendAsync(request, ct);
-        }
     }
 
     [Fact]
