@@ -139,6 +139,9 @@ public partial class LeavePage : UserControl, IPage
     {
         SumSub.Foreground = Ui.Brush("Muted");
         SetBlocked(null);
+        // Each call takes a new number, the early returns too. A reply is used only if no later
+        // pick has started another call since, so a slow answer can't overwrite a newer summary.
+        var mine = ++ask;
         if (from == null)
         {
             SumTitle.Text = "Pick the days on the calendar";
@@ -155,9 +158,6 @@ public partial class LeavePage : UserControl, IPage
             return;
         }
         SumSub.Text = "Working that out…";
-        // Each call takes a new number. A reply is used only if no later pick has started another
-        // call since, so a slow answer can't overwrite a newer summary.
-        var mine = ++ask;
         try
         {
             var q = await App.Api.LeaveDays(Type, from, last, IsShort ? hours : null);

@@ -283,6 +283,7 @@ public partial class MissingPage : UserControl, IPage
             Adding.Text = "";
             SumTitle.Text = "Pick the times on " + dates;
             SumSub.Text = "Type them like 11:32 and 11:49";
+            SumSub.ClearValue(TextBlock.ForegroundProperty);
         }
     }
 

@@ -239,6 +239,7 @@ public class FakeServer : HttpMessageHandler
     private string mode;
     private DateTimeOffset modeSince; // when the current mode began, so a capped break can run out
     private string? breakKind;        // which kind of break is open, so its cap can be looked up
+    private int madeIds;              // request ids handed out, so a withdrawn one's id is never given again
     public bool WriteReason;  // when somebody has switched on breaks that need writing up
     /// <summary>
     /// The day on which lunch was worked through, so the lunch hour no longer counts as lunch that day.
@@ -272,7 +273,7 @@ public class FakeServer : HttpMessageHandler
     private void SetMode(string m, DateTimeOffset now)
     {
         // Repeating the same mode keeps the original modeSince, so asking for the same break again
-        // does not restart its cap.
+        // does not restart its cap (a break of another kind does, in Break and Sync).
         if (m != mode) modeSince = now;
         mode = m;
     }
@@ -317,6 +318,8 @@ public class FakeServer : HttpMessageHandler
     private object Break(DateTimeOffset now, string kind)
     {
         Close(now, "break");
+        // Another kind of break starts its own cap.
+        if (kind != breakKind) modeSince = now;
         SetMode("break", now);
         breakKind = kind;
         return View(now);
@@ -386,6 +389,7 @@ public class FakeServer : HttpMessageHandler
                 // exception is stop, which is recorded as closed by you; stop and sleep both leave
                 // the mode off.
                 Close(at, type == "stop" ? "you" : type!);
+                if (type == "break" && (string?)e["kind"] != breakKind) modeSince = now;
                 SetMode(type is "stop" or "sleep" ? "off" : type!, now);
                 if (type == "break")
                     breakKind = (string?)e["kind"];
@@ -462,7 +466,7 @@ public class FakeServer : HttpMessageHandler
         // incoming body.
         var r = JsonNode.Parse(body.ToJsonString())!.AsObject();
         r.Remove("action");
-        r["id"] = "r" + (list.Count + 1);
+        r["id"] = "r" + ++madeIds;
         r["status"] = "pending";
         list.Add(r);
         return Ok(r);
@@ -560,7 +564,7 @@ public class FakeServer : HttpMessageHandler
 
         var r = JsonNode.Parse(body.ToJsonString())!.AsObject();
         r.Remove("action");
-        r["id"] = "l" + (LeaveRequests.Count + 1);
+        r["id"] = "l" + ++madeIds;
         r["status"] = "pending";
         // The stored end date is made explicit, so a half day, a short leave or a request sent
         // without an end always has an end equal to its start.

@@ -95,6 +95,12 @@ public class ApiClientTests
         Assert.Equal(asked.Id, Assert.Single((await api.TimeRequests()).Requests).Id);
         Assert.True((await api.CancelRequest("time", asked.Id)).WasWithdrawn);
         Assert.Empty((await api.TimeRequests()).Requests);
+
+        // A withdrawal frees no id, so a new ask never shares one with an ask still stored.
+        var first = await api.AddTime("2026-12-14", "10:00", "10:30", "x");
+        var second = await api.AddTime("2026-12-14", "10:30", "11:00", "x");
+        await api.CancelRequest("time", first.Id);
+        Assert.NotEqual(second.Id, (await api.AddTime("2026-12-14", "10:00", "10:30", "x")).Id);
     }
 
     [Fact]
@@ -116,11 +122,13 @@ public class ApiClientTests
         Assert.Equal(("pending", 3.0, "2026-12-17"), (row.Status, row.Days, row.EndDate));
         Assert.Equal("You already asked for leave on Tue 15 Dec.", (await api.LeaveDays("Half Day Leave", "2026-12-15", "2026-12-15", null)).Notice);
         Assert.Equal(row.Id, Assert.Single((await api.LeaveRequests()).Requests).Id);
+        var kept = await api.AskLeave("Half Day Leave", "2026-12-21", "2026-12-21", "Dentist", null);
         Assert.True((await api.CancelRequest("leave", row.Id)).WasWithdrawn);
 
         var again = await api.AskLeave("Half Day Leave", "2026-12-16", "2026-12-18", "Doctor", null);
         Assert.Equal(("2026-12-16", 0.5), (again.EndDate, again.Days));
-        server.LeaveRequests[0]["status"] = "approved";
+        Assert.NotEqual(kept.Id, again.Id);
+        server.LeaveRequests[^1]["status"] = "approved";
         Assert.Equal(ApiProblem.NotYet, (await Refused(() => api.CancelRequest("leave", again.Id))).Problem);
         Assert.Equal("Those days are all off already.", (await Refused(() => api.AskLeave("Sick / Casual Leave", "2026-12-20", "2026-12-20", "x", null))).Message);
     }

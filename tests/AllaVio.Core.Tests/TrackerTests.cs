@@ -96,6 +96,14 @@ public class TrackerTests
         Assert.Equal("running", t.Mode);
         Assert.Null(t.BreakSecondsLeft(rig.Now));
         Assert.Equal(rig.Now, t.SessionStart);
+
+        // Going straight to another kind starts that kind's own cap.
+        await rig.Tracker.TakeBreak("asr");
+        rig.Now = rig.Now.AddMinutes(10);
+        await rig.Tracker.TakeBreak("isha");
+        Assert.Equal(1200, t.BreakSecondsLeft(rig.Now));
+        await rig.After(11);
+        Assert.Equal("break", t.Mode);
     }
 
     [Fact]
