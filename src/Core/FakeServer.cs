@@ -270,12 +270,13 @@ public class FakeServer : HttpMessageHandler
         Sessions[^1] = (open.start, at < open.start ? open.start : at, by);
     }
 
-    private void SetMode(string m, DateTimeOffset now)
+    private void SetMode(string m, DateTimeOffset now, string? kind = null)
     {
         // Repeating the same mode keeps the original modeSince, so asking for the same break again
-        // does not restart its cap (a break of another kind does, in Break and Sync).
-        if (m != mode) modeSince = now;
+        // does not restart its cap; a break of another kind starts its own.
+        if (m != mode || kind != breakKind) modeSince = now;
         mode = m;
+        breakKind = kind;
     }
 
     private object View(DateTimeOffset now, bool resumed = false)
@@ -318,10 +319,7 @@ public class FakeServer : HttpMessageHandler
     private object Break(DateTimeOffset now, string kind)
     {
         Close(now, "break");
-        // Another kind of break starts its own cap.
-        if (kind != breakKind) modeSince = now;
-        SetMode("break", now);
-        breakKind = kind;
+        SetMode("break", now, kind);
         return View(now);
     }
 
@@ -389,10 +387,7 @@ public class FakeServer : HttpMessageHandler
                 // exception is stop, which is recorded as closed by you; stop and sleep both leave
                 // the mode off.
                 Close(at, type == "stop" ? "you" : type!);
-                if (type == "break" && (string?)e["kind"] != breakKind) modeSince = now;
-                SetMode(type is "stop" or "sleep" ? "off" : type!, now);
-                if (type == "break")
-                    breakKind = (string?)e["kind"];
+                SetMode(type is "stop" or "sleep" ? "off" : type!, now, type == "break" ? (string?)e["kind"] : null);
             }
         }
         // The view is turned into a node, so accepted can be added to the reply.
