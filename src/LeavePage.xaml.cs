@@ -249,7 +249,7 @@ public partial class LeavePage : UserControl, IPage
                 var day = DateTime.ParseExact(r.StartDate, "yyyy-MM-dd", Inv);
                 var (state, colour) = r.Status switch { "approved" => ("Approved", "Green"), "rejected" => ("Not approved", "Pink"), _ => ("Waiting", "Amber") };
                 var isShort = r.Type.Contains("Short", StringComparison.OrdinalIgnoreCase);
-                var half = isShort ? "Short leave"
+                var typeName = isShort ? "Short leave"
                     : r.Type.Contains("Half", StringComparison.OrdinalIgnoreCase) ? "Half day" : "Sick / Casual";
                 var span = r.EndDate != r.StartDate ? Pk.DayName(r.StartDate) + " to " + Pk.DayName(r.EndDate) : Pk.DayName(r.StartDate);
                 var size = isShort && r.Hours is { } h ? $"{h:0.#} {(h == 1 ? "hour" : "hours")}" : TodayPage.Days(r.Days ?? 0);
@@ -260,7 +260,7 @@ public partial class LeavePage : UserControl, IPage
                 var charge = size + (r.PaidDays != null || unpaid != 0 ? unpaid > 0 ? $" · {TodayPage.Days(r.PaidDays ?? 0, true)} free, {TodayPage.Days(unpaid, true)} unpaid" : " · free (paid)" : "");
                 var note = string.IsNullOrWhiteSpace(r.AdminNote) ? r.Reason : r.Reason + " · Admin: " + r.AdminNote;
                 // Only pending requests show Withdraw.
-                return new LeaveLine(r.Id, day.ToString("MMM", Inv).ToUpperInvariant(), day.Day.ToString(Inv), half + " · " + span, charge, Ui.Brush(unpaid > 0 ? "Pink" : "Soft"), note, state, Ui.Brush(colour + "Soft"), Ui.Brush(colour == "Pink" ? "Pink" : colour + "Text"), Ui.Show(r.Status == "pending"));
+                return new LeaveLine(r.Id, day.ToString("MMM", Inv).ToUpperInvariant(), day.Day.ToString(Inv), typeName + " · " + span, charge, Ui.Brush(unpaid > 0 ? "Pink" : "Soft"), note, state, Ui.Brush(colour + "Soft"), Ui.Brush(colour == "Pink" ? "Pink" : colour + "Text"), Ui.Show(r.Status == "pending"));
             }).ToList();
             NoneYet.Visibility = Ui.Show(rows.Count == 0);
         }

@@ -103,16 +103,16 @@ public partial class MainWindow
     /// <summary>Ask the page on screen to repaint: the state has changed under it.</summary>
     public void RefreshPage()
     {
-        // Connected means both a device key and a required-update value exist. The clock ticks
-        // every second while visible, so the check below runs at that rate and can switch pages on
-        // its own.
-        var connected = App.Api?.DeviceKey != null && App.Tracker?.Required != null;
+        // An update is due while this laptop is connected and the office requires one. The clock
+        // ticks every second while visible, so the check below runs at that rate and can switch
+        // pages on its own.
+        var mustUpdate = App.Api?.DeviceKey != null && App.Tracker?.Required != null;
 
         // The moment the office requires an update, the app shows the update page and waits.
-        if (connected && current is not ("signin" or "update")) { Go("update"); return; }
+        if (mustUpdate && current is not ("signin" or "update")) { Go("update"); return; }
 
         // And when there is nothing to hold it open for, it goes home.
-        if (!connected && current == "update") { Go(SetupPage.AllOn ? "today" : "setup"); return; }
+        if (!mustUpdate && current == "update") { Go(SetupPage.AllOn ? "today" : "setup"); return; }
 
         (Host.Content as IPage)?.Refresh();
     }

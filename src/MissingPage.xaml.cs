@@ -159,14 +159,14 @@ public partial class MissingPage : UserControl, IPage
             GapChips.Children.Add(chip);
         }
 
-        var gap_ = asked.Gaps.Sum(x => x.Minutes);
+        var missing = asked.Gaps.Sum(x => x.Minutes);
         // The server's Off message wins over the computed notes. A gap total above Room means only
         // part of it can be asked for. For example, 90 gap minutes with 60 of room shows "at most"
         // 60 minutes' worth.
         GapNote.Text = asked.Off
             ?? (asked.Gaps.Length == 0 || asked.Room == 0
                 ? "Nothing is missing on that day."
-                : gap_ > asked.Room
+                : missing > asked.Room
                     ? "Leave that day: at most " + Pk.Span(asked.Room * 60) + " can be asked for."
                     : "Pick a gap, then trim it if you worked less.");
         GapNote.Foreground = Ui.Brush(asked.Off != null ? "Pink" : "Muted");

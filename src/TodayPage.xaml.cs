@@ -54,7 +54,7 @@ public partial class TodayPage : System.Windows.Controls.UserControl, IPage
     {
         DateTimeOffset now = App.Now();
         var config = T.Config;
-        DateTimeOffset tz = Pk.Of(now);
+        DateTimeOffset pkNow = Pk.Of(now);
         string mode = T.Mode;
         int total = T.TodaySeconds(now);
         // The fallback of 440 minutes (7 h 20 m) is used until a config arrives; FillWeek falls
@@ -67,8 +67,8 @@ public partial class TodayPage : System.Windows.Controls.UserControl, IPage
         bool fresh = mode == "off" && total == 0;
         string title = BreakNames.BreakTitle(config, T.BreakKind);
 
-        DateText.Text = tz.ToString("dddd, d MMMM", Inv);
-        string part = tz.Hour < 12 ? "morning" : tz.Hour < 17 ? "afternoon" : "evening";
+        DateText.Text = pkNow.ToString("dddd, d MMMM", Inv);
+        string part = pkNow.Hour < 12 ? "morning" : pkNow.Hour < 17 ? "afternoon" : "evening";
         Hello.Text = mode == "lunch" ? $"Enjoy your lunch, {first}"
             : mode == "break" ? $"{title}, {first}"
             : $"Good {part}, {first}";
@@ -121,7 +121,7 @@ public partial class TodayPage : System.Windows.Controls.UserControl, IPage
                 : mode == "off" ? "STOPPED" : "ON THE CLOCK";
             // Before office start on a fresh day, the office start time is shown; the idle
             // explanation is shown only when the config turns RealWorkOn on.
-            Sub.Text = fresh && config != null && tz.TimeOfDay < TimeSpan.FromMinutes(Pk.Minutes(config.Timings.OfficeStart))
+            Sub.Text = fresh && config != null && pkNow.TimeOfDay < TimeSpan.FromMinutes(Pk.Minutes(config.Timings.OfficeStart))
                 ? $"Office starts at {config.Timings.OfficeStart}"
                 : fresh ? "Press Start when you begin"
                 : mode == "idle" && config?.RealWorkOn == true ? config.PausedWhy

@@ -76,7 +76,7 @@ public partial class WeekPage:System.Windows.Controls.UserControl, IPage
             : null;
 
     /// <summary>The name a screen reader gives a day bar: "Wednesday 19 August".</summary>
-    private static void Aut(Button b,string date)=>AutomationProperties.SetName(b,DateTime.ParseExact(date,"yyyy-MM-dd",Inv).ToString("dddd d MMMM",Inv));
+    private static void SetReaderName(Button b,string date)=>AutomationProperties.SetName(b,DateTime.ParseExact(date,"yyyy-MM-dd",Inv).ToString("dddd d MMMM",Inv));
 
     /// <summary>Redraw. A <c>string drawn</c> fingerprint skips the work when nothing shown has changed.</summary>
     public void Refresh()
@@ -192,7 +192,7 @@ public partial class WeekPage:System.Windows.Controls.UserControl, IPage
             };
 
             // "Mon" and "0:00" are two text blocks, which a screen reader will not put together; a day is the pair.
-            Aut(pick,d);
+            SetReaderName(pick,d);
             // The click redraws at once; picked is in the fingerprint, so the check above lets it
             // through.
             pick.Click+=(_,_)=>{picked=d;Refresh(); };
@@ -219,9 +219,9 @@ public partial class WeekPage:System.Windows.Controls.UserControl, IPage
             onTimes.Add(null);
         // Only days with a first start are counted; "—" when none are.
         OnTime.Text=onTimes.Count>0?(onTimes.Count(r => r is not null&&r.LateMinutes==0 )+" of "+onTimes.Count+" days"):"—";
-        double lv=days.Sum(d => Row(d)?.Leave ?? 0);
-        LeaveWeek.Text=lv>0
-            ?TodayPage.Days(lv,false)
+        double leave=days.Sum(d => Row(d)?.Leave ?? 0);
+        LeaveWeek.Text=leave>0
+            ?TodayPage.Days(leave,false)
             :"None";
 
         FillDay(picked,today,now);

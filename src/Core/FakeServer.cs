@@ -499,7 +499,7 @@ public class FakeServer : HttpMessageHandler
         var others = LeaveRequests.Where(r => (string?)r["id"] != except && (string?)r["status"] is "pending" or "approved" or "counted").ToList();
         var left = new Dictionary<string, double>();
         // Each month's remaining allowance is worked out once, as the allowance minus every other
-        // request's portions that fall in that month, and then cached so line 469 can spend it day
+        // request's portions that fall in that month, and then cached so the loop below can spend it day
         // by day. For example, with an allowance of 1.5 and another full day already asked for in
         // the same month, 0.5 is left. Asking for two more days then gives 0.5 paid and 1.5
         // unpaid.
@@ -533,7 +533,7 @@ public class FakeServer : HttpMessageHandler
         // The first of these days that is already asked for.
         var taken = others.SelectMany(DayList).Select(d => d.day).ToHashSet();
         // When no day clashes, the default tuple has a null day, so already stays null.
-        var done = list.FirstOrDefault(d => taken.Contains(d.day)).day;
+        var alreadyAsked = list.FirstOrDefault(d => taken.Contains(d.day)).day;
         return new
         {
             days = Math.Round(covered + unpaid, 3),
@@ -542,7 +542,7 @@ public class FakeServer : HttpMessageHandler
             unpaidFrom,
             clash = (string?)null,
             warn,
-            already = done != null ? "You already asked for leave on " + Pk.DayName(done) + "." : null,
+            already = alreadyAsked != null ? "You already asked for leave on " + Pk.DayName(alreadyAsked) + "." : null,
             limit = 24,
             left = Math.Max(0, Left(Pk.Date(now).Substring(0, 7))),
             types = new[] { "Sick / Casual Leave", "Half Day Leave", "Short Leave" },

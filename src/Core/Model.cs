@@ -39,5 +39,5 @@ public record GapsReply(string Date, Gap[] Gaps, [property: JsonPropertyName("mi
 // The server's answer for the withdraw endpoint.
 public record Withdrawn(string Id, [property: JsonPropertyName("ok")] bool WasWithdrawn);
 
-// One boss record about you (a warning, a reward).
+// One timer event kept while offline, sent later with sync.
 public record OfflineEvent(string Type, string At, string Note = null, string Kind = null);
