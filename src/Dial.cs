@@ -84,8 +84,9 @@ public class Dial : FrameworkElement
         using (var c = geo.Open())
         {
             c.BeginFigure(At(a1), false, false);
-            // Endpoints are angles, not minutes — callers convert through Angle.
-            c.ArcTo(At(a2), new Size(R, R), 0, a2 - a1 > R, SweepDirection.Clockwise, true, false);
+            // Endpoints are angles, not minutes — callers convert through Angle. Past half a circle
+            // the arc goes the long way round.
+            c.ArcTo(At(a2), new Size(R, R), 0, a2 - a1 > 180, SweepDirection.Clockwise, true, false);
         }
         geo.Freeze();
         var cap = round ? PenLineCap.Round : PenLineCap.Flat;
@@ -98,7 +99,7 @@ public class Dial : FrameworkElement
         // render.
         if (Dim) dc.PushOpacity(0.45);
         // The track always spans the full 135 to 405 degrees, whatever the day bounds.
-        Stroke(dc, Start, 405, Track, true);
+        Stroke(dc, Start, Start + Sweep, Track, true);
         if (Lunch is (int lf, int lt))
         {
             // The shared frozen Amber cannot take an opacity change, so each render works on its
@@ -110,7 +111,7 @@ public class Dial : FrameworkElement
         dc.DrawEllipse(null, new Pen(Inner, 1), new Point(220, 220), 150, 150);
         if (Knob is int k) dc.DrawEllipse(KnobFill, new Pen(KnobRing, 4), At(Angle(k)), 13, 13);
         var dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip;
-        Text(dc, StartLabel, new(Thick, 350), Muted, dpi);
+        Text(dc, StartLabel, new(22, 350), Muted, dpi);
         Text(dc, EndLabel, new(384, 350), Muted, dpi);
         // The label sits at the lunch midpoint angle on radius 210, outside the ring, nudged left
         // and up by roughly half its size.

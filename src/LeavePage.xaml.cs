@@ -105,10 +105,10 @@ public partial class LeavePage : UserControl, IPage
                 Style = (Style)FindResource("RowLink"), Height = 34, Margin = new Thickness(2.5), Padding = new Thickness(0),
                 Tag = 10d, BorderThickness = new Thickness(date == today ? 1.5 : 0), BorderBrush = date == today ? Ui.Brush("Accent") : null,
                 Background = picked ? Ui.Brush("Accent") : leave ? Ui.Brush("GreenSoft") : closed ? Brushes.Transparent : Ui.Brush("Card"),
-                HorizontalContentAlignment = System.Windows.HorizontalAlignment.Center, IsEnabled = !closed,
+                HorizontalContentAlignment = HorizontalAlignment.Center, IsEnabled = !closed,
                 Content = new TextBlock
                 {
-                    Text = d.Day.ToString(Inv), FontSize = 13.5, HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+                    Text = d.Day.ToString(Inv), FontSize = 13.5, HorizontalAlignment = HorizontalAlignment.Center,
                     VerticalAlignment = VerticalAlignment.Center,
                     FontWeight = picked || date == today ? FontWeights.Bold : FontWeights.Normal,
                     Foreground = picked ? Brushes.White : leave ? Ui.Brush("GreenText") : closed ? Ui.Brush("Ghost") : past ? Ui.Brush("Faint") : Ui.Brush("Ink"),

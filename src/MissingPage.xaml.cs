@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -14,7 +15,7 @@ namespace AllaVio;
 /// </summary>
 public partial class MissingPage : UserControl, IPage
 {
-    private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
+    private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     // The chips can reach back across a month boundary, so days are fetched per month and kept.
     private readonly Dictionary<string, DaysReply> months = new();

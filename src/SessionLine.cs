@@ -1,5 +1,5 @@
-using AllaVio.Core;
+using System.Windows.Media;
 
 namespace AllaVio;
 
-public record SessionLine(string Span, string Length, string Why, System.Windows.Media.Brush Color);
+public record SessionLine(string Span, string Length, string Why, Brush Color);

@@ -18,7 +18,7 @@ public partial class SettingsPage : UserControl, IPage
         confirmDisconnect = false;
         DisconnectButton.Content = "Disconnect this laptop";
         // With LP_FAKE set to "1" the box always shows ticked, whatever Windows has.
-        AtLogin.IsChecked = System.Environment.GetEnvironmentVariable("LP_FAKE") == "1" || Platform.StartsWithWindows;
+        AtLogin.IsChecked = Environment.GetEnvironmentVariable("LP_FAKE") == "1" || Platform.StartsWithWindows;
     }
 
     public void Refresh()
@@ -29,12 +29,12 @@ public partial class SettingsPage : UserControl, IPage
         Person.Text = App.PersonName ?? "";
         // Up to two initials, from the first two words: "ada lovelace king" gives "AL"; no name
         // gives an empty badge.
-        Initials.Text = new string((App.PersonName ?? "").Split(' ', System.StringSplitOptions.RemoveEmptyEntries)
+        Initials.Text = new string((App.PersonName ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries)
             .Take(2).Select(w => char.ToUpperInvariant(w[0])).ToArray());
-        Machine.Text = System.Environment.MachineName;
+        Machine.Text = Environment.MachineName;
         // Build 22000 and above is reported as Windows 11, anything lower as Windows 10.
         Version.Text = $"Clockade {Tracker.AppVersion} for Windows · " +
-                       (System.Environment.OSVersion.Version.Build >= 22000 ? "Windows 11" : "Windows 10");
+                       (Environment.OSVersion.Version.Build >= 22000 ? "Windows 11" : "Windows 10");
 
         // The update card appears when there is a newer version.
         UpdateCard.Visibility = Ui.Show(t.Update != null);
@@ -62,7 +62,7 @@ public partial class SettingsPage : UserControl, IPage
 
         // Optional rows come in as null and are filtered out, so lunch and timing change show only
         // when set; with no config the list is empty.
-        Timing[]? facts = c == null ? null : new System.Collections.Generic.List<Timing>
+        Timing[]? facts = c == null ? null : new List<Timing>
         {
             new("Office", c.Timings.OfficeStart + " to " + c.OfficeEnd),
             c.Timings.LunchAuto ? new Timing("Lunch, by itself", c.Timings.LunchStart + " to " + c.Timings.LunchEnd) : null,
@@ -83,7 +83,7 @@ public partial class SettingsPage : UserControl, IPage
     void OnAtLogin(object sender, System.Windows.RoutedEventArgs e)
     {
         // Under LP_FAKE the real autorun setting is left alone.
-        if (System.Environment.GetEnvironmentVariable("LP_FAKE") == "1") return;
+        if (Environment.GetEnvironmentVariable("LP_FAKE") == "1") return;
         // Only a definite tick turns autorun on; unticked or indeterminate turns it off.
         Platform.StartsWithWindows = AtLogin.IsChecked == true;
     }

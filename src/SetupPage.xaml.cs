@@ -20,11 +20,11 @@ public partial class SetupPage : UserControl, IPage
         var login = Platform.StartsWithWindows;
         var notes = Platform.NotificationsOn;
 
-        var first = (App.PersonName ?? "").Split(' ', System.StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
+        var first = (App.PersonName ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
         Hello.Text = first == null ? "Two things first" : "Hi " + first + ", two things first";
         // With no name the badge falls back to "C"; unlike the greeting, an all-blank name gives
         // an empty badge.
-        Initials.Text = new string((App.PersonName ?? "C").Split(' ', System.StringSplitOptions.RemoveEmptyEntries)
+        Initials.Text = new string((App.PersonName ?? "C").Split(' ', StringSplitOptions.RemoveEmptyEntries)
             .Take(2).Select(w => char.ToUpperInvariant(w[0])).ToArray());
 
         LoginButton.Visibility = Ui.Show(!login);

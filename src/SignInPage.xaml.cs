@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Windows;
+using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
 using AllaVio.Core;
@@ -28,10 +29,10 @@ public partial class SignInPage : UserControl, IPage
             {
                 Width = 64, Height = 78, MaxLength = 1, Padding = new Thickness(0),
                 FontFamily = (System.Windows.Media.FontFamily)FindResource("Mono"), FontSize = 34,
-                HorizontalContentAlignment = System.Windows.HorizontalAlignment.Center,
+                HorizontalContentAlignment = HorizontalAlignment.Center,
                 Margin = new Thickness(0, 0, i == 5 ? 0 : 12, 0)
             };
-            System.Windows.Automation.AutomationProperties.SetName(box, "Digit " + (i + 1));
+            AutomationProperties.SetName(box, "Digit " + (i + 1));
             // Copies the loop index so each handler keeps its own box position.
             var at = i;
 

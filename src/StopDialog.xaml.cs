@@ -37,7 +37,7 @@ public partial class StopDialog : UserControl
         // The first logged session's start wins. Otherwise the running session's start is used,
         // and with neither the detail line stays empty.
         var since = tracker.Today?.Sessions.FirstOrDefault()?.Start is string s ? Core.Pk.Parse(s)
-                  : tracker.SessionStart is DateTimeOffset started ? started : (DateTimeOffset?)null;
+                  : tracker.SessionStart;
         Detail.Text = since is { } start ? $"{Core.Pk.Hm(start)} to {Core.Pk.Hm(now)}" : "";
 
         Note.TextChanged += (_, _) => Hint.Visibility = Ui.Show(Note.Text.Length == 0);

@@ -7,7 +7,7 @@ using AllaVio.Core;
 
 namespace AllaVio;
 
-public partial class TodayPage : System.Windows.Controls.UserControl, IPage
+public partial class TodayPage : UserControl, IPage
 {
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     static readonly Geometry VideoIcon = Ui.Geo("M3 7a2 2 0 0 1 2-2h9a2 2 0 0 1 2 2v10a2 2 0 0 1-2 2H5a2 2 0 0 1-2-2zM16 10l5-3v10l-5-3");
@@ -25,8 +25,8 @@ public partial class TodayPage : System.Windows.Controls.UserControl, IPage
         string[] labels = ["Started", "Breaks", "Away", "Of today"];
         for (int i = 0; i < 4; i++)
         {
-            var v = new TextBlock { FontSize = 20, FontWeight = FontWeights.SemiBold, Foreground = Ui.Brush("Ink", HeroBox), HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
-            var l = new TextBlock { FontSize = 12, Foreground = Ui.Brush("Muted", HeroBox), HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Text = labels[i], Margin = new Thickness(0, 4, 0, 0) };
+            var v = new TextBlock { FontSize = 20, FontWeight = FontWeights.SemiBold, Foreground = Ui.Brush("Ink", HeroBox), HorizontalAlignment = HorizontalAlignment.Center };
+            var l = new TextBlock { FontSize = 12, Foreground = Ui.Brush("Muted", HeroBox), HorizontalAlignment = HorizontalAlignment.Center, Text = labels[i], Margin = new Thickness(0, 4, 0, 0) };
             Stats.Children.Add(new StackPanel { Margin = new Thickness(17, 0, 17, 0), Children = { v, l } });
             statValues[i] = v;
         }
@@ -36,7 +36,7 @@ public partial class TodayPage : System.Windows.Controls.UserControl, IPage
         {
             var rect = new Border { CornerRadius = new CornerRadius(7), VerticalAlignment = VerticalAlignment.Bottom, Height = 0 };
             var track = new Border { CornerRadius = new CornerRadius(7), Background = Ui.Brush("Fill"), Height = 76, Child = rect };
-            var label = new TextBlock { Text = initial[i], FontSize = 11, Foreground = Ui.Brush("Muted"), HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, 7, 0, 0) };
+            var label = new TextBlock { Text = initial[i], FontSize = 11, Foreground = Ui.Brush("Muted"), HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 7, 0, 0) };
             WeekBars.Children.Add(new StackPanel { Margin = new Thickness(i == 0 ? 0 : 4.5, 0, i == 5 ? 0 : 4.5, 0), VerticalAlignment = VerticalAlignment.Bottom, Children = { track, label } });
             bars[i] = (rect, label);
         }

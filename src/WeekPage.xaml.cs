@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Automation;
@@ -11,7 +12,7 @@ namespace AllaVio;
 /// One week at a time. The bars are the time worked each day, next to the week's totals, and below them
 /// the detail of the picked day. Click a bar to read that day.
 /// </summary>
-public partial class WeekPage:System.Windows.Controls.UserControl, IPage
+public partial class WeekPage:UserControl, IPage
 {
     private int offset;
     private string? picked;
@@ -19,7 +20,7 @@ public partial class WeekPage:System.Windows.Controls.UserControl, IPage
     private string? drawn;
 
     /// <summary>Dates are formatted and parsed in the invariant culture.</summary>
-    private static readonly System.Globalization.CultureInfo Inv=System.Globalization.CultureInfo.InvariantCulture;
+    private static readonly CultureInfo Inv=CultureInfo.InvariantCulture;
 
 
     public WeekPage()
@@ -185,8 +186,8 @@ public partial class WeekPage:System.Windows.Controls.UserControl, IPage
             {
                 Style=(Style)FindResource("RowLink"),
                 Background=Brushes.Transparent,
-                BorderThickness=new System.Windows.Thickness(0),
-                Padding=new System.Windows.Thickness(0),
+                BorderThickness=new Thickness(0),
+                Padding=new Thickness(0),
                 Margin=new(8,0,8,0),
                 Content=new StackPanel{Children={dock,name}}
             };

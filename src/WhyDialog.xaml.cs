@@ -7,7 +7,7 @@ namespace AllaVio;
 /// <summary>
 /// Asks for a reason before a person takes a break.
 /// </summary>
-public partial class WhyDialog:System.Windows.Controls.UserControl
+public partial class WhyDialog:UserControl
 {
     private readonly string kind;
 
@@ -15,7 +15,7 @@ public partial class WhyDialog:System.Windows.Controls.UserControl
     {
         InitializeComponent();
         this.kind=kind;
-        Hint.Text="For example: Meeting with Dana about the client logo";
+        Hint.Text="For example: "+Written.Example;
         Why.TextChanged+=(_,_)=>
         {
             // The hint shows only while the box is empty; a problem is shown only once something has been typed.

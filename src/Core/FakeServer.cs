@@ -391,7 +391,7 @@ public class FakeServer : HttpMessageHandler
             }
         }
         // The view is turned into a node, so accepted can be added to the reply.
-        var view = System.Text.Json.JsonSerializer.SerializeToNode(View(now))!.AsObject();
+        var view = JsonSerializer.SerializeToNode(View(now))!.AsObject();
         view["accepted"] = events.Count;
         return view;
     }
@@ -406,8 +406,8 @@ public class FakeServer : HttpMessageHandler
     /// </summary>
     private object[] Rows(DateTimeOffset now) =>
         Sessions.Where(s => Pk.Date(s.start) == Pk.Date(now))
-                .Select((s, i) => (object?)new { id = "s" + i, start = s.start.UtcDateTime.ToString("o"), stop = s.stop?.UtcDateTime.ToString("o"), by = s.by })
-                .ToArray()!;
+                .Select((s, i) => new { id = "s" + i, start = s.start.UtcDateTime.ToString("o"), stop = s.stop?.UtcDateTime.ToString("o"), by = s.by })
+                .ToArray();
 
     private object Days(DateTimeOffset now)
     {
@@ -430,7 +430,7 @@ public class FakeServer : HttpMessageHandler
                 fridayMakeUp = false,
                 verdict = s.Count > 0 ? (string?)"on-time" : null,
                 note = s.Count > 0 ? (string?)$"In at {Pk.Hm(s[0].start)}: on time (late starts after 09:05: 09:00 plus 5 minutes grace)." : null,
-                arrival = (string?)"09:05",
+                arrival = "09:05",
             };
         }).ToArray();
         return new
@@ -552,7 +552,7 @@ public class FakeServer : HttpMessageHandler
     private HttpResponseMessage AddLeave(DateTimeOffset now, JsonObject body)
     {
         // A fresh quote. A half day or a short leave ends on the day it starts.
-        var quote = System.Text.Json.JsonSerializer.SerializeToNode(Quote(now, body))!.AsObject();
+        var quote = JsonSerializer.SerializeToNode(Quote(now, body))!.AsObject();
         // A total of 0 days comes from a range that holds only Sundays or ends before it starts.
         if ((double)quote["days"]! == 0) return Error(400, "Those days are all off already.");
         if (quote["clash"] is { } clash) return Error(400, (string)clash!);
@@ -626,7 +626,7 @@ public class FakeServer : HttpMessageHandler
     {
         // A fresh look at the day, and the time is cut down to a gap, so a range over the time on the timer,
         // over lunch or over a break is counted only for the part that is genuinely missing.
-        var day = System.Text.Json.JsonSerializer.SerializeToNode(Gaps(now, (string?)body["date"] ?? ""))!.AsObject();
+        var day = JsonSerializer.SerializeToNode(Gaps(now, (string?)body["date"] ?? ""))!.AsObject();
         if (day["reason"] is { } off) return Error(400, (string)off!);
         var gaps = day["gaps"]!.AsArray().Select(x => ((string)x!["start"]!, (string)x["end"]!)).ToList();
 
@@ -665,10 +665,10 @@ public class FakeServer : HttpMessageHandler
     {
         var response = new HttpResponseMessage(HttpStatusCode.OK);
         // Web defaults write camelCase names. A JsonNode is written out exactly as it is.
-        response.Content = new StringContent(o is JsonNode n ? n.ToJsonString() : System.Text.Json.JsonSerializer.Serialize(o, new JsonSerializerOptions(JsonSerializerDefaults.Web)), Encoding.UTF8, "application/json");
+        response.Content = new StringContent(o is JsonNode n ? n.ToJsonString() : JsonSerializer.Serialize(o, new JsonSerializerOptions(JsonSerializerDefaults.Web)), Encoding.UTF8, "application/json");
         return response;
     }
 
     private static HttpResponseMessage Error(int status, string message) =>
-        new((HttpStatusCode)status) { Content = new StringContent(System.Text.Json.JsonSerializer.Serialize(new { message }), Encoding.UTF8, "application/json") };
+        new((HttpStatusCode)status) { Content = new StringContent(JsonSerializer.Serialize(new { message }), Encoding.UTF8, "application/json") };
 }
