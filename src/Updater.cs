@@ -1,6 +1,9 @@
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using AllaVio.Core;
 
 namespace AllaVio;
@@ -77,6 +80,9 @@ public static class Updater
             var gotShort = got?.Split('+')[0];
             if (gotShort != want)
                 throw new UpdateProblem($"the download is version {gotShort ?? "unknown"}, not {want}");
+            // The version is only what the file says of itself; the signature shows who made it.
+            if (!SignedLikeThis(file))
+                throw new UpdateProblem("the download isn't signed by the maker of this version");
 
             State = Step.Restarting;
             App.Shell.RefreshPage();
@@ -100,4 +106,47 @@ public static class Updater
         }
         App.Shell.RefreshPage();
     }
+
+    // Windows must find the file's Authenticode signature intact and trusted, and its signer must
+    // be the one that signed this build, so an altered file or another maker's is never started.
+    static bool SignedLikeThis(string file)
+    {
+        var path = Marshal.StringToHGlobalUni(file);
+        var info = Marshal.AllocHGlobal(Marshal.SizeOf<TrustFile>());
+        try
+        {
+            Marshal.StructureToPtr(new TrustFile { Size = Marshal.SizeOf<TrustFile>(), Path = path }, info, false);
+            // WINTRUST_ACTION_GENERIC_VERIFY_V2, with no UI (2) and one file (1).
+            var action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+            var data = new TrustData { Size = Marshal.SizeOf<TrustData>(), Ui = 2, Choice = 1, File = info };
+            if (WinVerifyTrust(IntPtr.Zero, ref action, ref data) != 0) return false;
+            // .NET has no other way to read a file's signer.
+#pragma warning disable SYSLIB0057
+            return X509Certificate.CreateFromSignedFile(file).Subject
+                == X509Certificate.CreateFromSignedFile(Environment.ProcessPath!).Subject;
+#pragma warning restore SYSLIB0057
+        }
+        catch (CryptographicException)
+        {
+            return false; // this build carries no signature to compare with
+        }
+        finally
+        {
+            Marshal.FreeHGlobal(info);
+            Marshal.FreeHGlobal(path);
+        }
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct TrustFile { public int Size; public IntPtr Path, Handle, Subject; }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct TrustData
+    {
+        public int Size; public IntPtr Policy, Sip; public int Ui, Revocation, Choice; public IntPtr File;
+        public int StateAction; public IntPtr State, Url; public int ProvFlags, UiContext; public IntPtr Settings;
+    }
+
+    [DllImport("wintrust.dll")]
+    private static extern int WinVerifyTrust(IntPtr window, ref Guid action, ref TrustData data);
 }
