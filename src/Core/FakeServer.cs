@@ -604,9 +604,9 @@ public class FakeServer : HttpMessageHandler
             .Append((a: Min(LunchStart), b: Min(LunchEnd)))
             .Concat(TimeRequests.Where(r => (string)r["date"]! == date && ((string)r["status"] is "pending" or "approved" or "counted"))
                                 .Select(r => (a: Min((string)r["start"]!), b: Min((string)r["end"]!))))
-            .OrderBy(b => b.Item1);
+            .OrderBy(r => r.a);
 
-        var gaps = new List<(int, int)>();
+        var gaps = new List<(int start, int end)>();
         var until = 9 * 60;
         foreach (var (a, b) in recorded)
         {
@@ -618,7 +618,7 @@ public class FakeServer : HttpMessageHandler
         }
         if (until < end) gaps.Add((until, end));
 
-        var list = gaps.Where(x => x.Item2 > x.Item1).Select(x => new { start = Hm(x.Item1), end = Hm(x.Item2), minutes = x.Item2 - x.Item1 }).ToList();
+        var list = gaps.Where(x => x.end > x.start).Select(x => new { start = Hm(x.start), end = Hm(x.end), minutes = x.end - x.start }).ToList();
         return new { date, gaps = list, minutes = list.Sum(x => x.minutes), reason = (string?)null };
     }
 
@@ -628,21 +628,21 @@ public class FakeServer : HttpMessageHandler
         // over lunch or over a break is counted only for the part that is genuinely missing.
         var day = JsonSerializer.SerializeToNode(Gaps(now, (string?)body["date"] ?? ""))!.AsObject();
         if (day["reason"] is { } off) return Error(400, (string)off!);
-        var gaps = day["gaps"]!.AsArray().Select(x => ((string)x!["start"]!, (string)x["end"]!)).ToList();
+        var gaps = day["gaps"]!.AsArray().Select(x => (start: (string)x!["start"]!, end: (string)x["end"]!)).ToList();
 
         var from = Min((string)body["start"]!);
         var to = Min((string)body["end"]!);
         if (to <= from) return Error(400, "The end time must be after the start time.");
 
         // The longest stretch of the asked time that IS missing.
-        var kept = gaps.Select(x => (a: Math.Max(from, Min(x.Item1)), b: Math.Min(to, Min(x.Item2))))
+        var kept = gaps.Select(x => (a: Math.Max(from, Min(x.start)), b: Math.Min(to, Min(x.end))))
                        .Where(x => x.b > x.a).OrderByDescending(x => x.b - x.a).FirstOrDefault();
 
         // When nothing overlaps, FirstOrDefault gives (0, 0), which fails this test.
         if (kept.b <= kept.a)
             return Error(400, gaps.Count == 0
                 ? "Nothing is missing on that day: it is all on the timer, on a break, at lunch, on leave or already asked for."
-                : "Pick a time inside one gap the timer missed: " + string.Join(", ", gaps.Select(x => x.Item1 + "–" + x.Item2)) + ".");
+                : "Pick a time inside one gap the timer missed: " + string.Join(", ", gaps.Select(x => x.start + "–" + x.end)) + ".");
 
         (from, to) = kept;
         // The request body is rewritten before it is stored, so the saved request holds the
