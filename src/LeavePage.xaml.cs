@@ -312,9 +312,9 @@ public partial class LeavePage : UserControl, IPage
             await LoadMine();
             Summary();
         }
-        catch (ApiException e2)
+        catch (ApiException ex)
         {
-            SumSub.Text = e2.Problem == ApiProblem.Offline ? "No internet. Try again when you're back online." : e2.Message;
+            SumSub.Text = ex.Problem == ApiProblem.Offline ? "No internet. Try again when you're back online." : ex.Message;
             SumSub.Foreground = Ui.Brush("Pink");
         }
         finally { SendButton.IsEnabled = blocked == null; }
@@ -327,9 +327,9 @@ public partial class LeavePage : UserControl, IPage
         if (b.DataContext is not LeaveLine line || !Ui.Sure(b, "Press again to withdraw")) return;
         b.IsEnabled = false;
         try { await App.Api.CancelRequest("leave", line.Id); months.Clear(); await LoadMonth(); await LoadMine(); Summary(); }
-        catch (ApiException e2)
+        catch (ApiException ex)
         {
-            App.Shell.ShowProblem(e2.Problem == ApiProblem.Offline ? "No internet. Try again when you're back online." : e2.Message);
+            App.Shell.ShowProblem(ex.Problem == ApiProblem.Offline ? "No internet. Try again when you're back online." : ex.Message);
             // The button is re-enabled only on failure. On success, the list is rebuilt.
             b.IsEnabled = true;
         }

@@ -266,7 +266,7 @@ public partial class MissingPage : UserControl, IPage
             Block(Pk.Minutes(cfg.Timings.LunchStart), Pk.Minutes(cfg.Timings.LunchEnd), new SolidColorBrush(Color.FromArgb(64, 255, 196, 107)));
         foreach (var (a, b) in sessions) Block(a, b, new SolidColorBrush(Color.FromArgb(140, 123, 92, 255)));
 
-        var adding = picked is { } f2 && pickedTo is { } t2 && t2 > f2;
+        var adding = picked is { } start && pickedTo is { } end && end > start;
         foreach (ToggleButton chip in GapChips.Children)
             chip.IsChecked = adding && chip.DataContext is Gap g && picked >= Pk.Minutes(g.Start) && pickedTo <= Pk.Minutes(g.End);
 

@@ -3,7 +3,7 @@ using System.Windows.Media;
 
 namespace AllaVio;
 
-/// <summary>One leave request as a row on screen.</summary>
+/// <summary>One missing-time request as a row on screen.</summary>
 public record RequestLine(
     string Id,
     string Title,

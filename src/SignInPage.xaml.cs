@@ -96,12 +96,12 @@ public partial class SignInPage : UserControl, IPage
             await App.SignedIn(await App.Api.Pair(code, Environment.MachineName));
             foreach (var b in boxes) b.Clear();
         }
-        catch (ApiException a)
+        catch (ApiException ex)
         {
             foreach (var b in boxes) b.Clear();
             boxes[0].Focus();
             // Offline gets its own wording; other API errors show the server's message as is.
-            Show(a.Problem == ApiProblem.Offline ? "No internet. Connect to Wi-Fi and try again." : a.Message);
+            Show(ex.Problem == ApiProblem.Offline ? "No internet. Connect to Wi-Fi and try again." : ex.Message);
         }
         finally
         {
